@@ -17,7 +17,7 @@ namespace CommandBar
 			{
 				// The full strong name loads only the exact signed version; a version mismatch
 				// makes Load throw.
-				return AppDomain.CurrentDomain.Load( "RSSbar, Version=1.0.0.0, Culture=neutral, PublicKeyToken=597024526109cad7, Custom=null" );
+				return AppDomain.CurrentDomain.Load( "RSSbar, Version=1.0.0.0, Culture=neutral, PublicKeyToken=0f636ea4c93aafa0, Custom=null" );
 			}		
 		}
 

@@ -9,13 +9,13 @@ using BandObjectLib;
 
 namespace Host
 {
-	class Site : BandObjectLib.IServiceProvider
+	public class Site : BandObjectLib.IServiceProvider
 	{
-		readonly SHDocVw.WebBrowserClass browser = new SHDocVw.WebBrowserClass();
+		public readonly SHDocVw.WebBrowserClass Browser = new SHDocVw.WebBrowserClass();
 
 		public void QueryService(ref Guid guidService, ref Guid riid, out object ppvObject)
 		{
-			ppvObject = browser;
+			ppvObject = Browser;
 		}
 	}
 

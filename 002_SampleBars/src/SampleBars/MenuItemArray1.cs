@@ -66,6 +66,9 @@ namespace SampleBars
                     // Must be reset before each walk, because getCheckedTitle numbers nodes from 1
                     // in pre-order across all roots.
                     nodeIndex = 0;
+                    // The dialog numbers the channels, also when it has not been opened.
+                    if (frmConfig == null)
+                        frmConfig = new ConfigForm1(hostControl);
                     TreeNodeCollection myNodes = frmConfig.treeView1.Nodes;
 
                     randIdx=(short)selectedNodeIdx[rdm.Next(selectedNodeIdx.Count)];

@@ -72,7 +72,7 @@ namespace SampleBars
 		}
 		
 		public int TimeUpdateSpan{
-			get{ return timeUpdateSpan.Minutes; }
+			get{ return (int)timeUpdateSpan.TotalMinutes; }
 			set{ timeUpdateSpan = new TimeSpan(0,value,0); }
 		}
 		
@@ -81,7 +81,7 @@ namespace SampleBars
 		}
 		
 		public int TimeChangeChannelSpan{
-			get{ return timeChangeChannelSpan.Minutes; }
+			get{ return (int)timeChangeChannelSpan.TotalMinutes; }
 			set{ timeChangeChannelSpan = new TimeSpan(0,value,0); }
 		}
 
@@ -291,7 +291,7 @@ namespace SampleBars
 					
 					//UpdateInterval
 					case "UpdateInterval":
-						node.InnerText = timeUpdateSpan.Minutes.ToString ();
+						node.InnerText = ((int)timeUpdateSpan.TotalMinutes).ToString ();
 						break;
 					
 					//ScrollSpeed
@@ -314,17 +314,14 @@ namespace SampleBars
 							node.FirstChild.NextSibling.NextSibling.InnerText = "on";
 						else
 							node.FirstChild.NextSibling.NextSibling.InnerText = "off";
-						// An empty index list leaves the stored text as it was. Otherwise the
-						// trailing comma is cut, e.g. 1,3 builds "1,3," and saves "1,3".
-						if(selectedChannelsIdx.Count != 0){
-							StringBuilder strIdx = new StringBuilder();
-							foreach(short i in selectedChannelsIdx){
-								strIdx.Append(i.ToString() + ",");
-							}
-							string strSelectedChannelIdx = strIdx.ToString();
-							node.FirstChild.NextSibling.NextSibling.NextSibling.InnerText = strSelectedChannelIdx.Substring(0,strSelectedChannelIdx.Length - 1);
+						// The trailing comma is cut, e.g. 1,3 builds "1,3," and saves "1,3"; an
+						// empty index list saves "".
+						StringBuilder strIdx = new StringBuilder();
+						foreach(short i in selectedChannelsIdx){
+							strIdx.Append(i.ToString() + ",");
 						}
-						node.FirstChild.NextSibling.InnerText = timeChangeChannelSpan.Minutes.ToString ();
+						node.FirstChild.NextSibling.NextSibling.NextSibling.InnerText = strIdx.ToString().TrimEnd(',');
+						node.FirstChild.NextSibling.InnerText = ((int)timeChangeChannelSpan.TotalMinutes).ToString ();
 						break;
 					
 					default:
