@@ -28,6 +28,7 @@ namespace Host
 			((IObjectWithSite)band).SetSite(new Site());
 
 			DESKBANDINFO info = new DESKBANDINFO();
+			// DBIM_MINSIZE | DBIM_MAXSIZE | DBIM_INTEGRAL | DBIM_ACTUAL | DBIM_TITLE | DBIM_MODEFLAGS
 			info.dwMask = 0x3F;
 			((IDeskBand)band).GetBandInfo(0, 0, ref info);
 
