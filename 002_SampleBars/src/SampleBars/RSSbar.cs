@@ -314,13 +314,17 @@ namespace SampleBars
 							node.FirstChild.NextSibling.NextSibling.InnerText = "on";
 						else
 							node.FirstChild.NextSibling.NextSibling.InnerText = "off";
-						// The trailing comma is cut, e.g. 1,3 builds "1,3," and saves "1,3"; an
-						// empty index list saves "".
-						StringBuilder strIdx = new StringBuilder();
-						foreach(short i in selectedChannelsIdx){
-							strIdx.Append(i.ToString() + ",");
-						}
-						node.FirstChild.NextSibling.NextSibling.NextSibling.InnerText = strIdx.ToString().TrimEnd(',');
+						// An empty index list saves "". Otherwise the
+						// trailing comma is cut, e.g. 1,3 builds "1,3," and saves "1,3".
+						if(selectedChannelsIdx.Count != 0){
+							StringBuilder strIdx = new StringBuilder();
+							foreach(short i in selectedChannelsIdx){
+								strIdx.Append(i.ToString() + ",");
+							}
+							string strSelectedChannelIdx = strIdx.ToString();
+							node.FirstChild.NextSibling.NextSibling.NextSibling.InnerText = strSelectedChannelIdx.Substring(0,strSelectedChannelIdx.Length - 1);
+						}else
+							node.FirstChild.NextSibling.NextSibling.NextSibling.InnerText = "";
 						node.FirstChild.NextSibling.InnerText = ((int)timeChangeChannelSpan.TotalMinutes).ToString ();
 						break;
 					
