@@ -314,16 +314,24 @@ namespace SampleBars
 		}
 
 		/// <summary>
+		/// An outline with more than two attributes is a channel, as setContextMenu reads it; any
+		/// other is a folder.
+		/// </summary>
+		private static bool IsChannel(object outline)
+		{
+			return ((XmlNode)outline).Attributes.Count > 2;
+		}
+
+		/// <summary>
 		/// Numbers the nodes from 1, depth first, parent before children, as
-		/// MenuItemArray1.getCheckedTitle counts them. An outline with more than two attributes is
-		/// a channel, as setContextMenu reads it; any other is a folder.
+		/// MenuItemArray1.getCheckedTitle counts them.
 		/// </summary>
 		private void AddNodes(TreeNodeCollection nodes, XmlNode parent, ref short n, ArrayList checkedOutlines)
 		{
 			foreach (XmlNode outline in parent.SelectNodes("outline"))
 			{
 				n++;
-				bool channel = outline.Attributes.Count > 2;
+				bool channel = IsChannel(outline);
 				TreeNode node = nodes.Add(outline.Attributes[channel ? "title" : "text"].Value);
 				node.Tag = outline;
 				node.Checked = channel && (checkedOutlines == null ? bar.selectedChannelsIdx.Contains(n) : checkedOutlines.Contains(outline));
@@ -339,7 +347,7 @@ namespace SampleBars
 			foreach (TreeNode node in nodes)
 			{
 				n++;
-				if (node.Checked && ((XmlNode)node.Tag).Attributes.Count > 2)
+				if (node.Checked && IsChannel(node.Tag))
 				{
 					numbers.Add(n);
 					outlines.Add(node.Tag);
@@ -401,7 +409,7 @@ namespace SampleBars
 			outline.SetAttribute("description", textBoxDescription.Text);
 
 			XmlNode parent = opml.DocumentElement["body"];
-			if (treeView1.SelectedNode != null && ((XmlNode)treeView1.SelectedNode.Tag).Attributes.Count <= 2)
+			if (treeView1.SelectedNode != null && !IsChannel(treeView1.SelectedNode.Tag))
 				parent = (XmlNode)treeView1.SelectedNode.Tag;
 			parent.AppendChild(outline);
 			SaveOpml();
