@@ -43,10 +43,11 @@ namespace CommandBar
 			{
 				RegistryKey componentCatKey = Registry.CurrentUser.OpenSubKey( "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Discardable\\PostSetup\\Component Categories", true );
 
-				// The Enum subkey may already be gone; passing false skips the error, and any
-				// other failure here is swallowed by the catch.
-				componentCatKey.OpenSubKey( "{00021493-0000-0000-C000-000000000046}", true ).DeleteSubKey ( "Enum", false );
-				componentCatKey.OpenSubKey( "{00021494-0000-0000-C000-000000000046}", true ).DeleteSubKey ( "Enum", false );
+				// The Enum subkey, or its category, may already be gone; passing false skips the
+				// error, and any other failure here is swallowed by the catch.
+				componentCatKey.DeleteSubKey ( "{00021493-0000-0000-C000-000000000046}\\Enum", false );
+				componentCatKey.DeleteSubKey ( "{00021494-0000-0000-C000-000000000046}\\Enum", false );
+				componentCatKey.Close();
 			}
 			catch( Exception )
 			{}

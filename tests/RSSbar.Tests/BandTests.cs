@@ -23,6 +23,11 @@ namespace RSSbar.Tests
 			Assert.True(Item("B").Checked);
 			Assert.Equal(Titles("B", 3), Headlines);
 			Assert.True(bar.timer1.Enabled);
+
+			// Another instance switches the channel: the one shown before is unchecked.
+			bar.menuArray1.ChangeChannel("A");
+			Assert.True(Item("A").Checked);
+			Assert.False(Item("B").Checked);
 		}
 
 		[Fact]
@@ -109,6 +114,7 @@ namespace RSSbar.Tests
 		[Fact]
 		public void TheSettingsDialogRegistersAndDeletesChannels()
 		{
+			WriteConfig(lastChannel: "B");
 			Start();
 			ConfigForm1 form = OpenSettings();
 			TreeView tree = form.treeView1;
@@ -120,6 +126,7 @@ namespace RSSbar.Tests
 
 			Assert.Equal(new[] { "B", "C", "D" }, Item("F").MenuItems.Cast<MenuItem>().Select(m => m.Text));
 			Assert.Equal("D", tree.Nodes[1].Nodes[2].Text);
+			Assert.True(Item("B").Checked);
 			Item("D").PerformClick();
 			Assert.Equal(Titles("A", 10), Headlines);
 

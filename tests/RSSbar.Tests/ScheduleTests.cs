@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RSSbar.Tests
@@ -19,12 +20,21 @@ namespace RSSbar.Tests
 		[Fact]
 		public void ScheduledRefreshReadsTheChannelAgainWhenItsMinuteComes()
 		{
+			WriteFeed("A", Rss("A1", 1));
 			WriteConfig(update: 1, lastChannel: "A");
 			Start();
-			WriteFeed("A", Rss("A2", 4));
+			// One headline stands still, and the refreshes go on after it.
+			Thread.Sleep(100);
+			Application.DoEvents();
+			Assert.Equal(0, bar.lblArray[0].Left);
 
+			WriteFeed("A", Rss("A2", 1));
 			bar.TimeUpdate = NowWithinTheMinute();
-			Pump(() => Headlines.SequenceEqual(Titles("A2", 4)));
+			Pump(() => Headlines.SequenceEqual(Titles("A2", 1)));
+
+			WriteFeed("A", Rss("A3", 4));
+			bar.TimeUpdate = NowWithinTheMinute();
+			Pump(() => Headlines.SequenceEqual(Titles("A3", 4)));
 		}
 
 		[Fact]
@@ -44,6 +54,12 @@ namespace RSSbar.Tests
 				Assert.Contains(bar.menuArray1.getRandomChannel(bar.selectedChannelsIdx), checkedUrls);
 				Assert.NotEqual(previous, bar.menuArray1.targetUrl);
 			}
+			// Nor does it repeat the channel the user chose.
+			for (int i = 0; i < 2; i++)
+			{
+				Item("B").PerformClick();
+				Assert.Equal(FeedUrl("C"), bar.menuArray1.getRandomChannel(bar.selectedChannelsIdx));
+			}
 
 			bar.bSelectedChannelOnly = false;
 			string[] picked = new string[30];
@@ -52,6 +68,16 @@ namespace RSSbar.Tests
 			Assert.Equal(3, picked.Distinct().Count());
 			for (int i = 1; i < picked.Length; i++)
 				Assert.NotEqual(picked[i - 1], picked[i]);
+
+			// A switch that brings one headline, and the next switch still comes.
+			foreach (string name in new[] { "A", "B", "C" })
+				WriteFeed(name, Rss(name, 1));
+			for (int i = 0; i < 2; i++)
+			{
+				string previous = bar.menuArray1.targetUrl;
+				bar.TimeChangeChannel = NowWithinTheMinute();
+				Pump(() => bar.menuArray1.targetUrl != previous);
+			}
 		}
 
 		[Fact]

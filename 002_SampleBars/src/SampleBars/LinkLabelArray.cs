@@ -63,10 +63,12 @@ namespace SampleBars
             }
         }
         /// <summary>
-        /// Removes every control on panel1, not only the labels in this list.
+        /// Disposes the labels in this list, then removes every control on panel1.
         /// </summary>
         public void Clear()
         {
+            foreach (LinkLabel ml in this)
+                ml.Dispose();
             ((RSSBar)hostControl).panel1.Controls.Clear();
             List.Clear();
         }

@@ -20,7 +20,7 @@ namespace SampleBars
         public string targetUrl = "";
         XmlTextReader myXmlReader;
         /// <summary>
-        /// Stays null until the first random pick, so setContextMenu then unchecks every item.
+        /// The channel shown before a random pick, which the pick does not repeat.
         /// </summary>
         string previousKey = ""; // 連続して同じものを選択しないように。
         public ConfigForm1 frmConfig;
@@ -48,13 +48,14 @@ namespace SampleBars
         }
 
         /// <summary>
-        /// Keeps drawing until a key is found that differs from the last pick, unless only one
+        /// Keeps drawing until a key is found that differs from the channel shown, unless only one
         /// channel exists. Each entry of selectedNodeIdx must be a boxed short, or the unboxing
         /// cast throws.
         /// </summary>
         public string getRandomChannel(ArrayList selectedNodeIdx)
         {
             short randIdx=0; // タイトルは１から数えられているのでゼロ以外なら何でも。
+            previousKey = getTargetChannel();
 
             do
             {
@@ -223,8 +224,8 @@ namespace SampleBars
 
             AddMenuConfig();
 
-            // Re-checks the last randomly picked channel, because the rebuilt items all start
-            // unchecked.
+            // Re-checks the current channel, because the rebuilt items all start unchecked.
+            selectedKey = getTargetChannel();
             if (selectedKey == "")
                 return;
 
@@ -336,20 +337,12 @@ namespace SampleBars
                 ((RSSBar)hostControl).lblArray.Clear();
                 string[] val=(string[])title_urlHT[selectedMenuItem.Text];
                string url = val[1];
-               if (!((RSSBar)hostControl).rssRead(url))
-                   return;
+               if (((RSSBar)hostControl).rssRead(url) && ((RSSBar)hostControl).lblArray.Count == 0)
+                   System.Windows.Forms.MessageBox.Show("記事はありません");
 
-                // The timer is restarted only when there are two or more headlines. With exactly
-                // one, it stays stopped with no message.
-                if (((RSSBar)hostControl).lblArray.Count>1)
-                {
-                    ((RSSBar)hostControl).timer1.Start();
-                    return;
-                }
-                else if (((RSSBar)hostControl).lblArray.Count == 0)
-                {
-                    System.Windows.Forms.MessageBox.Show("記事はありません");
-                }
+                // The timer also drives the schedules, so it runs again after every read; it
+                // scrolls only two or more headlines.
+                ((RSSBar)hostControl).timer1.Start();
             }
         }
 
@@ -360,12 +353,13 @@ namespace SampleBars
 
             bool bFound=false;
             foreach (MenuItem mi in this)
-                if (mi.Text==title)
+                if (mi.Text==title && !bFound)
                 {
                     mi.Checked=true;
                     bFound=true;
-                    break;
                 }
+                else
+                    mi.Checked=false;
 
             ((RSSBar)hostControl).lblArray.Clear();
 
@@ -375,18 +369,10 @@ namespace SampleBars
 
             string[] val=(string[])title_urlHT[title];
             targetUrl=val[1];
-            if (!((RSSBar)hostControl).rssRead(targetUrl))
-                return;
-
-            if (((RSSBar)hostControl).lblArray.Count>1)
-            {
-                ((RSSBar)(hostControl)).timer1.Start();
-                return;
-            }
-            else if (((RSSBar)hostControl).lblArray.Count == 0)
-            {
+            if (((RSSBar)hostControl).rssRead(targetUrl) && ((RSSBar)hostControl).lblArray.Count == 0)
                 System.Windows.Forms.MessageBox.Show("記事はありません");
-            }
+
+            ((RSSBar)(hostControl)).timer1.Start();
         }
 
         // リンクラベル表示位置のToolTip
@@ -442,18 +428,10 @@ namespace SampleBars
 
             string[] val=(string[])title_urlHT[clickedMenuItem.Text];
             targetUrl=val[1];
-            if (!((RSSBar)hostControl).rssRead(targetUrl))
-                return;
-            
-            if (((RSSBar)hostControl).lblArray.Count>1)
-            {
-                ((RSSBar)hostControl).timer1.Start();
-                return;
-            }
-            else if (((RSSBar)hostControl).lblArray.Count == 0)
-            {
+            if (((RSSBar)hostControl).rssRead(targetUrl) && ((RSSBar)hostControl).lblArray.Count == 0)
                 System.Windows.Forms.MessageBox.Show("記事はありません");
-            }
+
+            ((RSSBar)hostControl).timer1.Start();
         }
 
         // 設定ダイアログ呼び出し

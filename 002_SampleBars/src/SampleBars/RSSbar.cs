@@ -342,15 +342,11 @@ namespace SampleBars
 			if( menuArray1.targetUrl != null ){
 				timer1.Stop();
 				lblArray.Clear();
-				if( rssRead( menuArray1.targetUrl )){
-					// Scrolling starts only with two or more headlines. A single headline stays
-					// still.
-					if( lblArray.Count > 1)
-						timer1.Start();
-					else if( lblArray.Count == 0 )
-						MessageBox.Show("記事はありません");
-				}else
-					return;
+				if( rssRead( menuArray1.targetUrl ) && lblArray.Count == 0 )
+					MessageBox.Show("記事はありません");
+				// The timer also drives the schedules, so it runs again after every read;
+				// timer1_Tick scrolls only two or more headlines.
+				timer1.Start();
 			}
 		}
 		
@@ -361,13 +357,9 @@ namespace SampleBars
 			timer1.Stop();
 			lblArray.Clear();
 			// getRandomChannel picks from selectedChannelsIdx.
-			if( rssRead( menuArray1.getRandomChannel ( selectedChannelsIdx ) ) ){
-				if( lblArray.Count > 1)
-					timer1.Start();
-				else if( lblArray.Count == 0 )
-					MessageBox.Show("記事はありません");
-			}else
-				return;
+			if( rssRead( menuArray1.getRandomChannel ( selectedChannelsIdx ) ) && lblArray.Count == 0 )
+				MessageBox.Show("記事はありません");
+			timer1.Start();
 		}
 
 		/// <summary>
@@ -400,7 +392,8 @@ namespace SampleBars
 			}
 			
 			//記事の移動
-			for( int i=0; i<lblArray.Count; i++ ){
+			// Only two or more headlines scroll. A single headline stays still.
+			for( int i=0; lblArray.Count > 1 && i<lblArray.Count; i++ ){
 				lblArray[i].Left -= 1;
 				if( lblArray[i==0 ? lblArray.Count - 1 : i-1].Right == this.panel1.Width && lblArray[i].Right < 0){
 					lblArray[i].Left = this.panel1.Width;
@@ -441,7 +434,11 @@ namespace SampleBars
 			document.XmlResolver = null;
 			try{
 				document.Load(Url);
+			} catch (WebException){
+				MessageBox.Show ( "サーバが応答しません\nしばらくしてからもう一度試みてください", "タイムアウト", MessageBoxButtons.OK, MessageBoxIcon.Warning );
+				return false;
 			} catch (Exception){
+				MessageBox.Show ( "RSS配信のURLではありません!" );
 				return false;
 			}
 			XmlElement root = document.DocumentElement;
