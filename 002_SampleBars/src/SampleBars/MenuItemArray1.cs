@@ -92,8 +92,6 @@ namespace SampleBars
                 }
             } while (selectedKey == "" || (selectedKey == previousKey && title_urlHT.Count > 1));
 
-            previousKey = selectedKey;
-
             foreach (MenuItem mi in this)
             {
                 if (mi.Text==selectedKey)
