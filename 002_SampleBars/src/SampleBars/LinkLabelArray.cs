@@ -25,7 +25,7 @@ namespace SampleBars
 			LinkLabel linkLabel = new LinkLabel();
 			List.Add(linkLabel);
 
-            ((RSSBar)(hostControl)).panel1.Controls.Add(linkLabel);
+            ((RSSBar)hostControl).panel1.Controls.Add(linkLabel);
     
 			// AutoSize recomputes the size from the text, so the fixed Height may not hold.
 			linkLabel.AutoSize = true;

@@ -60,8 +60,7 @@ namespace SampleBars
             do
             {
                 selectedKey = "";
-                if (((
-                    RSSBar)hostControl).bSelectedChannelOnly && 
+                if (((RSSBar)hostControl).bSelectedChannelOnly && 
                     selectedNodeIdx.Count > 1)
                 {
                     // Must be reset before each walk, because getCheckedTitle numbers nodes from 1
@@ -321,7 +320,7 @@ namespace SampleBars
         public void ChangeTitleNum()
         {
             MenuItem selectedMenuItem=null;
-            ((RSSBar)(hostControl)).timer1.Stop();
+            ((RSSBar)hostControl).timer1.Stop();
 
             foreach (MenuItem selMi in this)
                 if (selMi.Checked)
@@ -370,7 +369,7 @@ namespace SampleBars
             if (((RSSBar)hostControl).rssRead(targetUrl) && ((RSSBar)hostControl).lblArray.Count == 0)
                 System.Windows.Forms.MessageBox.Show("記事はありません");
 
-            ((RSSBar)(hostControl)).timer1.Start();
+            ((RSSBar)hostControl).timer1.Start();
         }
 
         // リンクラベル表示位置のToolTip

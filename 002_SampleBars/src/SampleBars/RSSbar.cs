@@ -561,7 +561,7 @@ namespace SampleBars
 
 		private void toolBar1_ButtonClick(object sender, System.Windows.Forms.ToolBarButtonClickEventArgs e){
 			// The menu opens at y 24, just below the 24 pixel band.
-			contextMenu1.Show( (Control)this, new Point(0,24) );
+			contextMenu1.Show( this, new Point(0,24) );
 		}//toolBar1_ButtonClick
 
 	}
