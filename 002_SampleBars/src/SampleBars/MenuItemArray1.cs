@@ -173,8 +173,7 @@ namespace SampleBars
 
                 while(myXmlReader.Read())
                 {
-                    XmlNodeType nType = myXmlReader.NodeType;
-                    if (nType == XmlNodeType.Element)
+                    if (myXmlReader.NodeType == XmlNodeType.Element)
                     {
                         // An outline with only a non-empty text attribute is treated as a folder.
                         // One with more than two attributes is a channel.
@@ -237,8 +236,7 @@ namespace SampleBars
 
         /// <summary>
         /// Reads until the matching outline end tag. Channel outlines are empty elements, so they
-        /// produce no EndElement and leave the folder open. Attributes come from the myXmlReader
-        /// field, so xmlReader must be that same reader.
+        /// produce no EndElement and leave the folder open.
         /// </summary>
         public MenuItem AppendItems(string node, XmlTextReader xmlReader)
         {
@@ -252,9 +250,9 @@ namespace SampleBars
                     case XmlNodeType.Element:
                         if (xmlReader.Name=="outline" && xmlReader.AttributeCount>2)
                         {
-                            string[] hash={myXmlReader["description"],
-                            myXmlReader["xmlUrl"],
-                            myXmlReader["htmlUrl"]};
+                            string[] hash={xmlReader["description"],
+                            xmlReader["xmlUrl"],
+                            xmlReader["htmlUrl"]};
 
                             title_urlHT[xmlReader["title"]] = hash;
 
