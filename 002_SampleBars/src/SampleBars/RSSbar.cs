@@ -34,7 +34,7 @@ namespace SampleBars
 		public ContextMenu contextMenu1;
 		static private int maxItems;
 		private ImageList imageList1;
-		public Hashtable title_utlHT;
+		public Hashtable title_urlHT;
 		private static int defaultPanelWidth;
 		public bool bUpdateTitles;
 		public bool bRandomChannel;
